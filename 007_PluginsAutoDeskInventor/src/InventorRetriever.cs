@@ -1,0 +1,54 @@
+using System.Runtime.InteropServices;
+using Finkit.ManicTime.Common.Win32.COM;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Plugins.AutoDeskInventor;
+
+[DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.SmartBased)]
+public class InventorRetriever : DocumentRetreiverBase
+{
+    private const uint RpcServerCallRetryLater = 2147549450u;
+
+    private readonly Dictionary<string, DocumentInfo> _cachedInfo = [];
+
+    protected override bool CheckForProcess(ApplicationInfo application)
+    {
+        // The match ignores case, so "INVENTOR" also qualifies.
+        return string.Equals(application.ProcessName, "Inventor", StringComparison.OrdinalIgnoreCase);
+    }
+
+    private DocumentInfo? GetData()
+    {
+        dynamic? invDocument = null;
+
+        try
+        {
+            invDocument = MarshalEx.GetActiveObject("Inventor.Application");
+            dynamic? doc = ReflectionDynamicWrapperExtension.Wrap(invDocument).ActiveDocument;
+
+            dynamic? documentFullFileName = ReflectionDynamicWrapperExtension.Wrap(doc).FullFileName;
+            // When no file name comes back, nothing is reported for the application.
+            if (string.IsNullOrEmpty(documentFullFileName))
+                return null;
+
+            // The group holds only the file name, while the document keeps the full path;
+            // C:\Parts\Bracket.ipt gives group Bracket.ipt.
+            var documentInfo = new DocumentInfo
+            {
+                DocumentGroupName = Path.GetFileName(documentFullFileName),
+                DocumentName = documentFullFileName
+            };
+            documentInfo.DocumentType = "AutoCAD DrawingÉ";
+            return documentInfo;
+        }
+        finally
+        {
+            // This releases every reference to the application object, even when reading the
+            // document throws.
+            if (invDocument != null)
+                Marshal.FinalReleaseComObject(invDocument);
+        }
+    }
+}
