@@ -38,7 +38,7 @@ internal static class DocumentReader
         var id = r.ReadInt32();
         var serialNumber = r.ReadString();
         var caseNumber = r.ReadString().Trim();
-        return new DocumentFile(fileName, rootPath, changedDate, id, serialNumber, caseNumber);
+        return new DocumentFile(rootPath, fileName, changedDate, id, serialNumber, caseNumber);
     }
 
 

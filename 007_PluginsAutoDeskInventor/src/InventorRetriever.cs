@@ -19,6 +19,22 @@ public class InventorRetriever : DocumentRetreiverBase
         return string.Equals(application.ProcessName, "Inventor", StringComparison.OrdinalIgnoreCase);
     }
 
+    protected override DocumentInfo? GetDocumentInfo(ApplicationInfo application)
+    {
+        try
+        {
+            var documentInfo = GetData();
+            if (documentInfo != null)
+                _cachedInfo[application.WindowTitle] = documentInfo;
+            return documentInfo;
+        }
+        catch (COMException ex) when (unchecked((uint)ex.ErrorCode) == RpcServerCallRetryLater)
+        {
+            // The application is busy; the document last read for this window is answered instead.
+            return _cachedInfo.GetValueOrDefault(application.WindowTitle);
+        }
+    }
+
     private DocumentInfo? GetData()
     {
         dynamic? invDocument = null;

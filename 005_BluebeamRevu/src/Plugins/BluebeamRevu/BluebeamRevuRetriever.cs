@@ -19,7 +19,7 @@ namespace Plugins.BluebeamRevu
         private readonly Dictionary<int, DateTime> Cached = new Dictionary<int, DateTime>();
 
         /// <summary>
-        /// Maps each major version to its entries, keyed by file name without extension. When names
+        /// Maps each major version to its entries, keyed by file name, as the title shows it. When names
         /// repeat, the entry with the newest LastWriteTime wins. An empty map marks a version whose
         /// data file was missing.
         /// </summary>
@@ -121,7 +121,7 @@ namespace Plugins.BluebeamRevu
                 return null;
             }
 
-            if (!match.Success && match.Groups.Count < 2)
+            if (!match.Success || match.Groups.Count < 2)
             {
                 return null;
             }
@@ -165,7 +165,7 @@ namespace Plugins.BluebeamRevu
             RevuDocumentListByVersion[version] = ReadRevuDocuments(f)
                 .Select(x => new
                 {
-                    Key = Path.GetFileNameWithoutExtension(x.FileName),
+                    Key = x.FileName,
                     Value = x
                 })
                 .GroupBy(x => x.Key)

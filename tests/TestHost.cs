@@ -1,0 +1,38 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Host;
+
+namespace Tests;
+
+/// <summary>Starts parts through the host loader on a fresh data folder, as the example does.</summary>
+static class TestHost
+{
+    /// <summary>The user's application-data folder for every test: a fresh folder of its own.</summary>
+    public static readonly string ApplicationData = NewFolder();
+
+    [ModuleInitializer]
+    internal static void PointApplicationDataAtTestFolder() =>
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ApplicationData);
+
+    public static PluginHost Start(Assembly part, Dictionary<string, string> settings = null, string dataDir = null) =>
+        new(dataDir ?? NewFolder(), settings ?? new Dictionary<string, string>(), part);
+
+    public static string NewFolder()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "plugin-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    /// <summary>Asks until the answer is not null, for what arrives on another thread.</summary>
+    public static T Eventually<T>(Func<T> ask) where T : class
+    {
+        for (var i = 0; i < 100; i++)
+        {
+            if (ask() is { } answer)
+                return answer;
+            Thread.Sleep(50);
+        }
+        return null;
+    }
+}
