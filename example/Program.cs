@@ -10,6 +10,7 @@ var settings = args.Skip(1).Select(a => a.Split('=', 2)).ToDictionary(a => a[0],
 using var host = new PluginHost(Path.GetFullPath(args[0]), settings,
     typeof(Plugins.Acrobat.AcrobatRetreiver).Assembly,
     typeof(Plugins.BluebeamRevu.BluebeamRevuRetriever).Assembly,
+    typeof(Plugins.CustomTitle.CustomTitlePlugin).Assembly,
     typeof(Plugins.AutoDeskInventor.InventorRetriever).Assembly,
     typeof(Plugins.Socket.SocketDocumentRetreiver).Assembly,
     typeof(Plugins.Visio.VisioRetriever).Assembly);

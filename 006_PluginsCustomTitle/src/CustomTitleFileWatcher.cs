@@ -6,6 +6,11 @@ namespace Plugins.CustomTitle
 {
     public class CustomTitleFileWatcher
     {
+        /// <summary>
+        /// The name of the rules file, both the local one and the common one.
+        /// </summary>
+        public const string FileName = "CustomTitle.txt";
+
         private readonly object lockObject;
         public event System.EventHandler Changed = delegate { };
         private System.IO.FileSystemWatcher fileWatcher;

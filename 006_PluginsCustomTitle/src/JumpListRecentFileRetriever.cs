@@ -41,6 +41,27 @@ namespace Plugins.CustomTitle
 				EnableIfFailed();
 		}
 
+		/// <summary>
+		/// The full path of the recent file named applicationName (the document group, such as
+		/// "Report"), looked up first in the jump list that was found for this process before. The
+		/// second value is true when the lookup is done: the file was found, or no jump list is known
+		/// for the process, so the caller's own retry count decides when to stop asking. It is false
+		/// while the process's known jump list may still be getting the entry.
+		/// </summary>
+		public (string, bool) GetRecentFilePathDocument(string applicationName, int processId)
+		{
+			var destinationWithTimestamp = GetAutomaticDestinationByIndex(processId);
+
+			var (appId, fullName, _) = destinationWithTimestamp is null
+				? GetRecentlyFile(applicationName)
+				: FindAndGetNewRecentlyDestinationFile(destinationWithTimestamp, applicationName);
+
+			if (appId is not null)
+				_NumericIndexToAppId[processId] = appId;
+
+			return (fullName, fullName is not null || destinationWithTimestamp is null);
+		}
+
 		private (string, string, DateTimeOffset?) GetRecentlyFile(string applicationName)
 		{
 			UpdateAutomaticDestinations();
