@@ -2,12 +2,22 @@
 // from standard input, one a line, until the input ends.
 //   Example <data folder> [setting=value ...]
 //   document <process name> | <window title> [| <process id> [| <product major version>]]
+//   timelines
+//   timeline <timeline type> | <stored properties (JSON file)> | <from date> | <to date>
+using System.Text.Json;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
+using Finkit.ManicTime.Shared.Time;
 using Host;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 
 var settings = args.Skip(1).Select(a => a.Split('=', 2)).ToDictionary(a => a[0], a => a[1]);
 using var host = new PluginHost(Path.GetFullPath(args[0]), settings,
+    typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin).Assembly,
     typeof(Plugins.Acrobat.AcrobatRetreiver).Assembly,
     typeof(Plugins.BluebeamRevu.BluebeamRevuRetriever).Assembly,
     typeof(Plugins.CustomTitle.CustomTitlePlugin).Assembly,
@@ -24,6 +34,12 @@ while ((line = Console.ReadLine()) != null)
     {
         case "document":
             Document(fields);
+            break;
+        case "timelines":
+            Timelines();
+            break;
+        case "timeline":
+            Timeline(fields);
             break;
         case "":
             break;
@@ -50,6 +66,48 @@ void Document(string[] fields)
         Answer(provider, () => provider.GetApplicationStatus(process, IntPtr.Zero)?.ToString() ?? "null");
 }
 
+void Timelines()
+{
+    var registry = host.Resolve<TimelineRegistry>();
+    foreach (var type in registry.TimelineTypes.Values)
+        Console.WriteLine($"timeline type: {type.TypeName} ({type.GetDefaultDisplayName()}), factory: {registry.TimelineFactories.ContainsKey(type.TypeName)}, entities: {registry.EntityFactories.ContainsKey(type.TypeName)}");
+    foreach (var source in registry.SourceTypes.Values)
+        Console.WriteLine($"source type: {source.Name} ({source.DisplayName}), day view: {registry.DayViewLoaders.GetValueOrDefault(source.Name)?.GetType().Name}, " +
+            $"list: {registry.ActivityFetchers.GetValueOrDefault(source.Name)?.GetType().Name}, wizard: {registry.AddTimelineViewModelFactories.ContainsKey(source.Name)}");
+}
+
+void Timeline(string[] fields)
+{
+    var registry = host.Resolve<TimelineRegistry>();
+    var timeline = registry.Create(fields[0], Path.GetFileNameWithoutExtension(fields[1]));
+    foreach (var (name, value) in JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(fields[1]))!)
+        timeline.Properties[name] = value.ValueKind == JsonValueKind.String ? value.GetString()! : value;
+    var from = DateTime.Parse(fields[2]);
+    var to = DateTime.Parse(fields[3]);
+
+    var results = new System.Collections.Concurrent.BlockingCollection<(Dictionary<Timeline, DayViewLoadResult>, Exception)>();
+    registry.DayViewLoaders[fields[0]].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, from, to.AddDays(1).AddTicks(-1),
+        (result, error) => results.Add((result, error)));
+    if (!results.TryTake(out var loaded, TimeSpan.FromSeconds(10)))
+        Console.WriteLine("day view: no answer");
+    else if (loaded.Item1[timeline] is { } dayView)
+        Print("day view", dayView.Activities);
+    else
+        Console.WriteLine($"day view: error: {loaded.Item2?.Message}");
+
+    Answer("list", () =>
+    {
+        Print("list", registry.ActivityFetchers[fields[0]].Enumerate(timeline, DayNumber.FromDate(from), DayNumber.FromDate(to), "", DefaultNodeBehavior.Include).ToArray());
+        return "end";
+    });
+}
+
+static void Print(string view, IEnumerable<Activity> activities)
+{
+    foreach (var a in activities)
+        Console.WriteLine($"{view}: {a.DisplayName} | {a.Group?.DisplayName} #{a.Group?.Color:X8} | {a.StartTime:yyyy-MM-dd HH:mm} | {a.EndTime:yyyy-MM-dd HH:mm} | {(a.IsActive ? "active" : "inactive")}");
+}
+
 static void Answer(object part, Func<string> answer)
 {
     string text;
@@ -61,5 +119,5 @@ static void Answer(object part, Func<string> answer)
     {
         text = $"error: {ex.GetType().Name}: {ex.Message}";
     }
-    Console.WriteLine($"{part.GetType().Name}: {text}");
+    Console.WriteLine($"{(part as string ?? part.GetType().Name)}: {text}");
 }

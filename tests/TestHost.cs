@@ -1,5 +1,7 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins.Timelines;
 using Host;
 
 namespace Tests;
@@ -22,6 +24,16 @@ static class TestHost
         var path = Path.Combine(Path.GetTempPath(), "plugin-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(path);
         return path;
+    }
+
+    /// <summary>Runs the day view as the host does and waits for its answer for the timeline.</summary>
+    public static (DayViewLoadResult Result, Exception Error) DayView(IDayViewLoader loader, Timeline timeline, DateTime from, DateTime to)
+    {
+        var answer = new TaskCompletionSource<(DayViewLoadResult, Exception)>();
+        loader.BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, from, to,
+            (results, error) => answer.TrySetResult((results[timeline], error)));
+        Assert.True(answer.Task.Wait(TimeSpan.FromSeconds(30)), "the day view did not answer");
+        return answer.Task.Result;
     }
 
     /// <summary>Asks until the answer is not null, for what arrives on another thread.</summary>

@@ -5,6 +5,7 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Time;
 using System.Collections.Generic;
@@ -44,9 +45,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query,
             DefaultNodeBehavior defaultNodeBehavior)
         {
+            var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
+            if (exchangeCalendarTimeline.AccessToken != null)
+            {
+                _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
+            }
+
+            var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
+
             // OrderBy buffers the whole loaded sequence, so nothing is yielded until all events in
             // the range have been loaded and sorted.
-            foreach (var activity in _office365CalenderService.LoadCalendarsFromStartDateForward(startDate, endDate, GroupFactory, ActivityFactory, false)
+            foreach (var activity in ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, GroupFactory, ActivityFactory,
+                    startDate.AsStartDateTime(dayStartShift), endDate.AsEndDateTime(dayStartShift), _office365CalenderService, _iIpe.Decrypt, dayStartShift)
                 .OrderBy(a => a.EndTime))
             {
                 yield return activity;

@@ -6,6 +6,7 @@ using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
 using System;
 using System.Collections.Generic;
@@ -58,9 +59,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         toLocalTime.CalculateDSTOffset());
 
                     // Loading is repeated for each timeline because the factories must create
-                    // entities owned by that timeline.
-                    var actvities = _office365CalenderService.LoadCalendarsFromStartDateForward(
-                        900000000000000000L, 900000000000000000L, GroupFactory, ActivityFactory, true);
+                    // entities owned by that timeline, and the shared credentials are the
+                    // timeline's own.
+                    var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
+                    if (exchangeCalendarTimeline.AccessToken != null)
+                    {
+                        _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
+                    }
+
+                    var actvities = ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, GroupFactory, ActivityFactory,
+                        from, to, _office365CalenderService, _iIpe.Decrypt, _globalAppSettings.GetSnapshot().GetDayStartShift());
 
                     // Only events lying entirely inside the widened bounds are kept; an event that
                     // crosses either bound is dropped.

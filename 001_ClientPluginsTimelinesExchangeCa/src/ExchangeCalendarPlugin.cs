@@ -34,7 +34,7 @@ public class ExchangeCalendarPlugin {
         timelineType,
         "ExchangeCalendar Timeline \u00ae",
         "ExchangeCalendar Timeline \u00ae",
-        displayName: timeline => timeline.TimelineType.GetDefaultDisplayName()));
+        getDefaultDisplayName: timeline => timeline.TimelineType.GetDefaultDisplayName()));
 
     timelineTypeRegistry.RegisterTimeline(timelineType);
 

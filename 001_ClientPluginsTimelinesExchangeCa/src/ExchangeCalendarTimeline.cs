@@ -6,6 +6,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar;
 
 public class ExchangeCalendarTimeline: Timeline
 {
+    public const string TimelineTypeName = Constants.TimelineTypeName;
+
+    /// <summary>
+    /// In seconds: ten minutes.
+    /// </summary>
+    public const int DefaultUpdateInterval = 600;
+
     public int Color
     {
         get => GetPropertyValueOrDefault<int>(nameof(Color));

@@ -24,11 +24,15 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
 {
     public class PluginContext
     {
-        public PluginContext(string assemblyDir, string contentDir)
+        public PluginContext(string spec, string assemblyDir, string contentDir)
         {
+            Spec = spec;
             AssemblyDir = assemblyDir;
             ContentDir = contentDir;
         }
+
+        /// <summary>The plug-in's name, as the host knows it.</summary>
+        public string Spec { get; }
 
         /// <summary>The folder the plug-in's assembly was loaded from.</summary>
         public string AssemblyDir { get; }
@@ -131,7 +135,18 @@ namespace Finkit.ManicTime.Shared.Helpers
 
     public static class ThreadHelper
     {
-        public static void QueueUserWorkItem(Action action) => ThreadPool.QueueUserWorkItem(_ => action());
+        /// <summary>Runs the action on the thread pool; what it throws is logged, as the host does.</summary>
+        public static void QueueUserWorkItem(Action action) => ThreadPool.QueueUserWorkItem(_ =>
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception ex)
+            {
+                Logging.ApplicationLog.WriteError(ex);
+            }
+        });
     }
 }
 
