@@ -3,7 +3,7 @@
 //   Example <data folder> [setting=value ...]
 //   document <process name> | <window title> [| <process id> [| <product major version>]]
 //   timelines
-//   timeline <timeline type> | <stored properties (JSON file)> | <from date> | <to date>
+//   timeline <timeline type> | <stored properties (JSON file)>[, <another> ...] | <from date> | <to date>
 using System.Text.Json;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins;
@@ -18,6 +18,7 @@ using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 var settings = args.Skip(1).Select(a => a.Split('=', 2)).ToDictionary(a => a[0], a => a[1]);
 using var host = new PluginHost(Path.GetFullPath(args[0]), settings,
     typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin).Assembly,
+    typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPlugin).Assembly,
     typeof(Plugins.Acrobat.AcrobatRetreiver).Assembly,
     typeof(Plugins.BluebeamRevu.BluebeamRevuRetriever).Assembly,
     typeof(Plugins.CustomTitle.CustomTitlePlugin).Assembly,
@@ -79,27 +80,41 @@ void Timelines()
 void Timeline(string[] fields)
 {
     var registry = host.Resolve<TimelineRegistry>();
-    var timeline = registry.Create(fields[0], Path.GetFileNameWithoutExtension(fields[1]));
-    foreach (var (name, value) in JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(fields[1]))!)
-        timeline.Properties[name] = value.ValueKind == JsonValueKind.String ? value.GetString()! : value;
+    var timelines = fields[1].Split(',').Select(file => LoadTimeline(registry, fields[0], file.Trim())).ToArray();
     var from = DateTime.Parse(fields[2]);
     var to = DateTime.Parse(fields[3]);
 
     var results = new System.Collections.Concurrent.BlockingCollection<(Dictionary<Timeline, DayViewLoadResult>, Exception)>();
-    registry.DayViewLoaders[fields[0]].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, from, to.AddDays(1).AddTicks(-1),
+    registry.DayViewLoaders[fields[0]].BeginLoad(timelines.ToDictionary(t => t, t => (object)null), from, to.AddDays(1).AddTicks(-1),
         (result, error) => results.Add((result, error)));
-    if (!results.TryTake(out var loaded, TimeSpan.FromSeconds(10)))
-        Console.WriteLine("day view: no answer");
-    else if (loaded.Item1[timeline] is { } dayView)
-        Print("day view", dayView.Activities);
-    else
-        Console.WriteLine($"day view: error: {loaded.Item2?.Message}");
+    var reported = new Dictionary<Timeline, (DayViewLoadResult Result, Exception Error)>();
+    while (reported.Count < timelines.Length && results.TryTake(out var loaded, TimeSpan.FromSeconds(10)))
+        foreach (var (timeline, result) in loaded.Item1)
+            reported[timeline] = (result, loaded.Item2);
 
-    Answer("list", () =>
+    foreach (var timeline in timelines)
     {
-        Print("list", registry.ActivityFetchers[fields[0]].Enumerate(timeline, DayNumber.FromDate(from), DayNumber.FromDate(to), "", DefaultNodeBehavior.Include).ToArray());
-        return "end";
-    });
+        if (!reported.TryGetValue(timeline, out var dayView))
+            Console.WriteLine($"{timeline.TimelineId} day view: no answer");
+        else if (dayView.Result != null)
+            Print($"{timeline.TimelineId} day view", dayView.Result.Activities);
+        else
+            Console.WriteLine($"{timeline.TimelineId} day view: error: {dayView.Error?.Message}");
+
+        Answer($"{timeline.TimelineId} list", () =>
+        {
+            Print($"{timeline.TimelineId} list", registry.ActivityFetchers[fields[0]].Enumerate(timeline, DayNumber.FromDate(from), DayNumber.FromDate(to), "", DefaultNodeBehavior.Include).ToArray());
+            return "end";
+        });
+    }
+}
+
+static Timeline LoadTimeline(TimelineRegistry registry, string type, string propertiesFile)
+{
+    var timeline = registry.Create(type, Path.GetFileNameWithoutExtension(propertiesFile));
+    foreach (var (name, value) in JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(propertiesFile))!)
+        timeline.Properties[name] = value.ValueKind == JsonValueKind.String ? value.GetString()! : value;
+    return timeline;
 }
 
 static void Print(string view, IEnumerable<Activity> activities)

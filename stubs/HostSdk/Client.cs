@@ -106,6 +106,7 @@ namespace Finkit.ManicTime.Common
     public static class WebTopics
     {
         public const string HelpAddExchangeTimeline = "help/add-exchange-timeline";
+        public const string HelpAddGoogleTimeline = "help/add-google-timeline";
         public const string AuthenticationIssues = "help/authentication-issues";
     }
 }

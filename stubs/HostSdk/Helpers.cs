@@ -31,6 +31,12 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
         public static DateTime AsStartDate(this DateTime time, TimeSpan dayStartShift) => (time - dayStartShift).Date;
     }
 
+    public static class DateTimeHelper
+    {
+        /// <summary>The date of a time that no day start shift applies to, such as an all-day event's.</summary>
+        public static DateTime FromUnshiftedDateTime(DateTime time) => time.Date;
+    }
+
     public static class WindowsDayStartShiftHelper
     {
         public static DateTime AsStartDateTime(this int day, TimeSpan dayStartShift) => DayNumber.ToDate(day) + dayStartShift;

@@ -1,8 +1,12 @@
 using System;
-using Oblatix.CyveTor.Plugins;
-using Oblatix.CyveTor.Shared.Plugins;
-using Oblatix.CyveTor.Plugins.Activities;
-using Oblatix.CyveTor.Plugins.Timelines;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {
@@ -12,6 +16,39 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         public const string SourceTypeName = "CyveTor/GoogleCalendar";
         public const string TimelineTypeName = "CyveTor/GoogleCalendar";
         private const string PluginNameKey = "CyveTor.Plugin.GoogleCalendar.Name";
+
+        /// <summary>
+        /// Registers the Google calendar timeline with the host: its type and factory, its
+        /// activities, its source type, and its day view loader, activity fetcher and wizard.
+        /// </summary>
+        public GoogleCalendarPlugin(ITranslator translator, ITimelineTypeRegistry timelineTypeRegistry, ISourceTypeRegistry sourceTypeRegistry,
+            PluginContext pluginContext, GoogleCalendarDayViewLoader loader, GoogleCalendarActivityFetcher activityFetcher,
+            Func<AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel)
+        {
+            var translationHelper = new TranslationHelper { Translator = translator };
+            var timelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, translationHelper.TranslateSettingLabel)
+                .WithAllowMultipleInstances(true);
+
+            var timelineFactory = new TimelineFactory { TimelineType = timelineType };
+            timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName, timelineFactory.CreateTimeline);
+            timelineTypeRegistry.RegisterTimeline(timelineType);
+
+            var singleGroupFactory = DelegateCache.SingleGroupFactory;
+            if (singleGroupFactory == null)
+            {
+                singleGroupFactory = DelegateCache.Instance.CreateSingleGroupActivity;
+                DelegateCache.SingleGroupFactory = singleGroupFactory;
+            }
+            timelineTypeRegistry.RegisterTimelineEntityFactory(TimelineTypeName, singleGroupFactory);
+
+            sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, translationHelper.TranslateSettingHint, 2)
+                .WithHelpTopic(WebTopics.HelpAddGoogleTimeline)
+                .WithGetDescription(translationHelper.TranslateSettingDescription));
+
+            sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
+            sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, activityFetcher);
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddGoogleCalendarTimelineViewModel);
+        }
 
         /// <summary>
         /// Lazily built delegates shared across all timelines, so each selector is created once and

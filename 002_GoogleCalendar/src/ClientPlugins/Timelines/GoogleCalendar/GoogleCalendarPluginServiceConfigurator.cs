@@ -1,9 +1,9 @@
 using Microsoft.Extensions.DependencyInjection;
-using Oblatix.CyveTor.Shared.Plugins.ServiceProviders.Manager;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {
-    public class GoogleCalendarPluginServiceConfigurator : CyveTor.IServiceConfigurator
+    public class GoogleCalendarPluginServiceConfigurator : ManicTime.IServiceConfigurator
     {
         private readonly PluginContext _pluginContext;
 
@@ -22,6 +22,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             services.AddSingleton<GoogleCalendarImporter>();
             services.AddSingleton<GoogleCalendarDayViewLoader>();
             services.AddSingleton<GoogleCalendarActivityFetcher>();
+            // Transient so each run of the add-timeline wizard starts with fresh state.
+            services.AddTransient<Wizard.AddGoogleCalendarTimelineViewModel>();
         }
     }
 }

@@ -11,7 +11,7 @@ using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Http;
 using Google.Apis.Util.Store;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.GoogleCalendar;
 
 namespace ClientPlugins.Timelines.GoogleCalendar

@@ -286,10 +286,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
                 // The timeline id is a fresh GUID distinct from timelineKey, which links the
                 // timeline to its stored credential.
-                timeline = (GoogleCalendarTimeline)timelineFactory.Create(nameof(GoogleCalendarTimeline), Guid.NewGuid().ToString());
+                timeline = (GoogleCalendarTimeline)timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, Guid.NewGuid().ToString());
 
                 timeline.TimelineKey = timelineKey;
-                timeline.SourceTypeName = nameof(GoogleCalendarTimeline);
+                timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
                 timeline.SourceAddress = "";
             }
             else
