@@ -5,7 +5,7 @@
 //   timelines
 //   timeline <timeline type> | <stored properties (JSON file)>[, <another> ...] | <from date> | <to date>
 using System.Text.Json;
-using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Client.Plugins.DayViewIntegration;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -19,6 +19,7 @@ var settings = args.Skip(1).Select(a => a.Split('=', 2)).ToDictionary(a => a[0],
 using var host = new PluginHost(Path.GetFullPath(args[0]), settings,
     typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin).Assembly,
     typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPlugin).Assembly,
+    typeof(ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarPlugin).Assembly,
     typeof(Plugins.Acrobat.AcrobatRetreiver).Assembly,
     typeof(Plugins.BluebeamRevu.BluebeamRevuRetriever).Assembly,
     typeof(Plugins.CustomTitle.CustomTitlePlugin).Assembly,
@@ -84,13 +85,7 @@ void Timeline(string[] fields)
     var from = DateTime.Parse(fields[2]);
     var to = DateTime.Parse(fields[3]);
 
-    var results = new System.Collections.Concurrent.BlockingCollection<(Dictionary<Timeline, DayViewLoadResult>, Exception)>();
-    registry.DayViewLoaders[fields[0]].BeginLoad(timelines.ToDictionary(t => t, t => (object)null), from, to.AddDays(1).AddTicks(-1),
-        (result, error) => results.Add((result, error)));
-    var reported = new Dictionary<Timeline, (DayViewLoadResult Result, Exception Error)>();
-    while (reported.Count < timelines.Length && results.TryTake(out var loaded, TimeSpan.FromSeconds(10)))
-        foreach (var (timeline, result) in loaded.Item1)
-            reported[timeline] = (result, loaded.Item2);
+    var reported = DayViewLoading.Load(registry.DayViewLoaders[fields[0]], timelines, from, to.AddDays(1).AddTicks(-1), TimeSpan.FromSeconds(10));
 
     foreach (var timeline in timelines)
     {

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using ClientPlugins.Timelines.GoogleCalendar;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.Plugins.DayViewIntegration;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
@@ -112,25 +113,12 @@ public sealed class GoogleCalendarTests : IDisposable
     {
         var good = Timeline("work");
         var broken = Timeline("removed-calendar");
-        var reports = new System.Collections.Concurrent.ConcurrentDictionary<Finkit.ManicTime.Plugins.Timelines.Timeline, Exception>();
-        var activities = new System.Collections.Concurrent.ConcurrentBag<Activity>();
-        using var done = new CountdownEvent(2);
+        var answers = DayViewLoading.Load(registry.DayViewLoaders[Type], [broken, good], Day, Day.AddDays(1).AddTicks(-1), TimeSpan.FromSeconds(30));
 
-        registry.DayViewLoaders[Type].BeginLoad(new() { [broken] = null, [good] = null }, Day, Day.AddDays(1).AddTicks(-1), (results, error) =>
-        {
-            foreach (var (timeline, result) in results)
-            {
-                reports[timeline] = error;
-                foreach (var activity in result?.Activities ?? [])
-                    activities.Add(activity);
-                done.Signal();
-            }
-        });
-
-        Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
-        Assert.Contains("Not Found", reports[broken].GetBaseException().Message);
-        Assert.Null(reports[good]);
-        Assert.Equal(new[] { "Overnight deploy", "Planning - Room 7" }, activities.Select(a => a.DisplayName).Order());
+        Assert.Null(answers[broken].Result);
+        Assert.Contains("Not Found", answers[broken].Error.GetBaseException().Message);
+        Assert.Null(answers[good].Error);
+        Assert.Equal(new[] { "Planning - Room 7", "Overnight deploy" }, answers[good].Result.Activities.Select(a => a.DisplayName));
     }
 
     [Fact]

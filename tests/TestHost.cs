@@ -1,6 +1,8 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using Finkit.ManicTime.Client.Plugins.DayViewIntegration;
 using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common.DayView;
 using Finkit.ManicTime.Plugins.Timelines;
 using Host;
 
@@ -26,15 +28,9 @@ static class TestHost
         return path;
     }
 
-    /// <summary>Runs the day view as the host does and waits for its answer for the timeline.</summary>
-    public static (DayViewLoadResult Result, Exception Error) DayView(IDayViewLoader loader, Timeline timeline, DateTime from, DateTime to)
-    {
-        var answer = new TaskCompletionSource<(DayViewLoadResult, Exception)>();
-        loader.BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, from, to,
-            (results, error) => answer.TrySetResult((results[timeline], error)));
-        Assert.True(answer.Task.Wait(TimeSpan.FromSeconds(30)), "the day view did not answer");
-        return answer.Task.Result;
-    }
+    /// <summary>Runs the day view as the host does and takes its answer for the timeline.</summary>
+    public static DayViewAnswer DayView(IDayViewLoader loader, Timeline timeline, DateTime from, DateTime to) =>
+        Assert.Single(DayViewLoading.Load(loader, [timeline], from, to, TimeSpan.FromSeconds(30))).Value;
 
     /// <summary>Asks until the answer is not null, for what arrives on another thread.</summary>
     public static T Eventually<T>(Func<T> ask) where T : class

@@ -20,6 +20,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
     public static class OutlookCalendarImporter
     {
         /// <summary>
+        /// The name of the timeline type and of its source type.
+        /// </summary>
+        public const string OutlookCalendarId = "ManicTime/OutlookCalendar";
+
+        /// <summary>
         /// Returns activities clipped to [from, to]. Every calendar shares one category group list,
         /// and each calendar's own group is the fallback for its events.
         /// </summary>

@@ -31,21 +31,43 @@ namespace Finkit.ManicTime.Client.Views
     }
 }
 
+namespace Finkit.ManicTime.Client.Common.AsyncMonitor
+{
+    /// <summary>A view model that shows when it is busy and whether its work can be cancelled.</summary>
+    public abstract class AsyncMonitorViewModel : INotifyPropertyChanged
+    {
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public bool IsRefreshing { get; set; }
+        public bool ShowCancelButton { get; set; }
+
+        protected void OnPropertyChanged(string propertyName) =>
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    }
+}
+
+namespace Finkit.ManicTime.Client.Common.ViewWindow.Helpers
+{
+    /// <summary>The window a view is shown in; no window opens here.</summary>
+    public class WindowHost
+    {
+    }
+}
+
 namespace Finkit.ManicTime.Client.Main.Views
 {
+    using Finkit.ManicTime.Client.Common.AsyncMonitor;
+    using Finkit.ManicTime.Client.Common.ViewWindow.Helpers;
     using Finkit.ManicTime.Client.Views;
 
     /// <summary>One page of a wizard over a shared state.</summary>
-    public abstract class WizardModel<TState> : INotifyPropertyChanged
+    public abstract class WizardModel<TState> : AsyncMonitorViewModel
     {
-        public event PropertyChangedEventHandler PropertyChanged;
         public event Action<MessageButtons> CloseRequested;
 
         public string Name { get; set; }
         public string HelpTopic { get; set; }
-        public bool IsRefreshing { get; set; }
-        public bool ShowCancelButton { get; set; }
-        public object WindowHost { get; set; }
+        public WindowHost WindowHost { get; set; }
         public TState State { get; set; }
 
         public virtual bool IsLastPage => false;
@@ -63,9 +85,6 @@ namespace Finkit.ManicTime.Client.Main.Views
         }
 
         protected void OnCloseRequested(MessageButtons result) => CloseRequested?.Invoke(result);
-
-        protected void OnPropertyChanged(string propertyName) =>
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 }
 
@@ -107,6 +126,7 @@ namespace Finkit.ManicTime.Common
     {
         public const string HelpAddExchangeTimeline = "help/add-exchange-timeline";
         public const string HelpAddGoogleTimeline = "help/add-google-timeline";
+        public const string HelpAddOutlookTimeline = "help/add-outlook-timeline";
         public const string AuthenticationIssues = "help/authentication-issues";
     }
 }

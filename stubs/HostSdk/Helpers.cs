@@ -59,6 +59,16 @@ namespace Finkit.ManicTime.Shared.Helpers
         }
     }
 
+    public static class RandomColorGenerator
+    {
+        /// <summary>A colour picked at random, the same one for the same text every time.</summary>
+        public static int GetRandomColor(string text)
+        {
+            var random = new Random(text.Aggregate(17, (hash, c) => unchecked(hash * 31 + c)));
+            return ColorHelper.RgbValuesToColor(random.Next(256), random.Next(256), random.Next(256));
+        }
+    }
+
     public static class EnumerableHelper
     {
         public static bool IsNullOrEmpty<T>(this IEnumerable<T> items) => items == null || !items.Any();

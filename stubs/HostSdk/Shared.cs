@@ -152,6 +152,11 @@ namespace Finkit.ManicTime.Shared.Helpers
 
 namespace Finkit.ManicTime.Shared
 {
+    public static class Clock
+    {
+        public static DateTime Now() => DateTime.Now;
+    }
+
     public static class TupleExtensions
     {
         public static bool IsNull<T1, T2, T3>(this (T1, T2, T3) tuple) =>

@@ -288,3 +288,34 @@ namespace Finkit.ManicTime.Client.Views.DayView
             Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete);
     }
 }
+
+namespace Finkit.ManicTime.Common.DayView
+{
+    /// <summary>A timeline's answer from its day-view loader: its result, or null and the error.</summary>
+    public record DayViewAnswer(DayViewLoadResult Result, Exception Error);
+}
+
+namespace Finkit.ManicTime.Client.Plugins.DayViewIntegration
+{
+    using Finkit.ManicTime.Common.DayView;
+
+    /// <summary>Runs a day-view loader as the host's day view does and gathers each timeline's answer.</summary>
+    public static class DayViewLoading
+    {
+        /// <summary>The answers given within the time allowed; a timeline without one is missing.</summary>
+        public static Dictionary<Timeline, DayViewAnswer> Load(IDayViewLoader loader, IReadOnlyCollection<Timeline> timelines, DateTime from, DateTime to, TimeSpan timeout)
+        {
+            var answers = new ConcurrentDictionary<Timeline, DayViewAnswer>();
+            var allAnswered = new ManualResetEventSlim();
+            loader.BeginLoad(timelines.ToDictionary(t => t, t => (object)null), from, to, (results, error) =>
+            {
+                foreach (var (timeline, result) in results)
+                    answers[timeline] = new DayViewAnswer(result, error);
+                if (answers.Count >= timelines.Count)
+                    allAnswered.Set();
+            });
+            allAnswered.Wait(timeout);
+            return new Dictionary<Timeline, DayViewAnswer>(answers);
+        }
+    }
+}
