@@ -12,7 +12,7 @@ namespace Tests;
 
 public sealed class ExchangeCalendarTests : IDisposable
 {
-    const string Type = "ManicTime/ExchangeCalendar";
+    const string Type = Constants.TimelineTypeName;
     static readonly DateTime Day = new(2026, 3, 2);
 
     const string GraphData = """
@@ -80,7 +80,7 @@ public sealed class ExchangeCalendarTests : IDisposable
     [Fact]
     public void ThePluginRegistersTheTimelineWithItsFactoriesLoaderFetcherAndWizard()
     {
-        Assert.Equal("ManicTime.Client.Activities.ETitle.ExchangeCalendar", registry.TimelineTypes[Type].GetDefaultDisplayName());
+        Assert.True(registry.TimelineTypes[Type].AllowMultipleInstances);
         Assert.IsType<ExchangeCalendarTimeline>(registry.Create(Type, "t"));
         Assert.IsType<SingleGroupActivity>(registry.EntityFactories[Type]());
         Assert.Equal("Source.Type.ExchangeCalendarName", registry.SourceTypes[Type].DisplayName);

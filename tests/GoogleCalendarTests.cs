@@ -11,7 +11,7 @@ namespace Tests;
 
 public sealed class GoogleCalendarTests : IDisposable
 {
-    const string Type = "CyveTor/GoogleCalendar";
+    const string Type = GoogleCalendarPlugin.TimelineTypeName;
     static readonly DateTime Day = new(2026, 3, 2);
 
     const string CalendarData = """

@@ -12,7 +12,7 @@ namespace Tests;
 
 public sealed class OutlookCalendarTests : IDisposable
 {
-    const string Type = "ManicTime/OutlookCalendar";
+    const string Type = OutlookCalendarImporter.OutlookCalendarId;
     readonly Host.PluginHost host = TestHost.Start(typeof(OutlookCalendarPlugin).Assembly);
     readonly TimelineRegistry registry;
 

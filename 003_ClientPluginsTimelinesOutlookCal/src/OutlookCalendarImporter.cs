@@ -22,7 +22,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// <summary>
         /// The name of the timeline type and of its source type.
         /// </summary>
-        public const string OutlookCalendarId = "ManicTime/OutlookCalendar";
+        public const string OutlookCalendarId = "OutlookCalendar";
 
         /// <summary>
         /// Returns activities clipped to [from, to]. Every calendar shares one category group list,

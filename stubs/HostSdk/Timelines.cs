@@ -134,9 +134,9 @@ namespace Finkit.ManicTime.Plugins.Groups
 
 namespace Finkit.ManicTime.Plugins.Folders
 {
+    /// <summary>A folder of the day view; the calendar timelines have none.</summary>
     public class Folder
     {
-        public string DisplayName { get; set; }
     }
 }
 
