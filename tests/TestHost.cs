@@ -14,9 +14,14 @@ static class TestHost
     /// <summary>The user's application-data folder for every test: a fresh folder of its own.</summary>
     public static readonly string ApplicationData = NewFolder();
 
+    /// <summary>The tests' data has its times in UTC, and the tests run in UTC too.</summary>
     [ModuleInitializer]
-    internal static void PointApplicationDataAtTestFolder() =>
+    internal static void PointApplicationDataAtTestFolderAndTimeAtUtc()
+    {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ApplicationData);
+        Environment.SetEnvironmentVariable("TZ", "UTC");
+        TimeZoneInfo.ClearCachedData();
+    }
 
     public static PluginHost Start(Assembly part, Dictionary<string, string> settings = null, string dataDir = null) =>
         new(dataDir ?? NewFolder(), settings ?? new Dictionary<string, string>(), part);
