@@ -16,7 +16,7 @@ public sealed class ExchangeCalendarTests : IDisposable
     static readonly DateTime Day = new(2026, 3, 2);
 
     const string GraphData = """
-        { "timeZone": "UTC", "calendars": [
+        { "timeZone": "UTC", "pageSize": 2, "calendars": [
           { "id": "work", "name": "Work", "hexColor": "#3366FF", "isDefaultCalendar": true, "events": [
             { "id": "w1", "subject": "Standup", "location": { "displayName": "Room 4" }, "categories": ["Team", "Daily"],
               "start": { "dateTime": "2026-03-02T09:00:00", "timeZone": "UTC" }, "end": { "dateTime": "2026-03-02T09:15:00", "timeZone": "UTC" } },
@@ -33,7 +33,10 @@ public sealed class ExchangeCalendarTests : IDisposable
               "start": { "dateTime": "2026-03-03T15:00:00", "timeZone": "UTC" }, "end": { "dateTime": "2026-03-03T16:00:00", "timeZone": "UTC" } } ] },
           { "id": "other", "name": "Other", "hexColor": "#AA0000", "isDefaultCalendar": false, "events": [
             { "id": "o1", "subject": "Not selected",
-              "start": { "dateTime": "2026-03-02T10:00:00", "timeZone": "UTC" }, "end": { "dateTime": "2026-03-02T11:00:00", "timeZone": "UTC" } } ] } ] }
+              "start": { "dateTime": "2026-03-02T10:00:00", "timeZone": "UTC" }, "end": { "dateTime": "2026-03-02T11:00:00", "timeZone": "UTC" } } ] },
+          { "id": "plain", "name": "Plain", "hexColor": "", "isDefaultCalendar": false, "events": [
+            { "id": "p1", "subject": "Lunch",
+              "start": { "dateTime": "2026-03-02T12:00:00", "timeZone": "UTC" }, "end": { "dateTime": "2026-03-02T13:00:00", "timeZone": "UTC" } } ] } ] }
         """;
 
     readonly GraphServer.GraphServer graph;
@@ -92,13 +95,14 @@ public sealed class ExchangeCalendarTests : IDisposable
     [Fact]
     public void TheOffice365DayViewTurnsTheSelectedCalendarsEventsOfTheDayIntoActivities()
     {
-        var activities = DayView(Office365Timeline("work", "home"), Day).Select(Describe);
+        var activities = DayView(Office365Timeline("work", "home", "plain"), Day).Select(Describe);
 
         Assert.Equal(new[]
         {
             "Standup [Room 4] (Team, Daily) | Work FF3366FF | 02 09:00-02 09:15",
             "Late call | Work FF3366FF | 02 23:00-03 00:00",
-            "Holiday | Home FF00AA00 | 02 00:00-03 00:00 inactive"
+            "Holiday | Home FF00AA00 | 02 00:00-03 00:00 inactive",
+            "Lunch | Plain FFFFFFFF | 02 12:00-02 13:00"
         }, activities);
     }
 
@@ -136,7 +140,8 @@ public sealed class ExchangeCalendarTests : IDisposable
             { "userName": "ann@example.org", "password": "secret", "items": [
               { "itemId": { "id": "m1" }, "subject": "Budget", "location": "HQ", "categories": ["Finance"], "start": "2026-03-02T10:00:00Z", "end": "2026-03-02T11:30:00Z" },
               { "itemId": { "id": "m2" }, "subject": "Offsite", "isAllDayEvent": true, "start": "2026-03-02T00:00:00Z", "end": "2026-03-03T00:00:00Z" },
-              { "itemId": { "id": "m3" }, "subject": "Far away", "start": "2026-04-02T10:00:00Z", "end": "2026-04-02T11:00:00Z" } ] }
+              { "itemId": { "id": "m3" }, "subject": "Far away", "start": "2026-04-02T10:00:00Z", "end": "2026-04-02T11:00:00Z" },
+              { "itemId": { "id": "m4" }, "subject": "Day-before review", "start": "2026-03-01T09:00:00Z", "end": "2026-03-01T10:00:00Z" } ] }
             """);
         Environment.SetEnvironmentVariable("EXCHANGE_MAILBOX_FILE", mailbox);
         var timeline = (ExchangeCalendarTimeline)registry.Create(Type, "legacy");

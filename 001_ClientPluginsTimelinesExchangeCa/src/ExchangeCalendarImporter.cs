@@ -120,7 +120,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
       group.DisplayName = displayName;
       group.DisplayKey = group.DisplayName;
       // A calendar without a colour falls back to white.
-      group.Color = color != null ? color.ToRgb() : ColorHelper.RgbValuesToColor(255, 255, 255);
+      group.Color = !string.IsNullOrEmpty(color) ? color.ToRgb() : ColorHelper.RgbValuesToColor(255, 255, 255);
       group.SourceId = displayName;
 
       return group;
@@ -141,6 +141,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
 
       foreach (var calendarItem in calendarItemArray) {
         if (calendarItem.IsAllDayEvent && from.GetShiftedTime(dayStartShift) != calendarItem.Start.ToLocalTime()) {
+          continue;
+        }
+
+        // A timed item that lies outside from..to is left out, as GetTimes leaves it out.
+        if (!calendarItem.IsAllDayEvent && (calendarItem.End.ToLocalTime() <= from || calendarItem.Start.ToLocalTime() >= to)) {
           continue;
         }
 

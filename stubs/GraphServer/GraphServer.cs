@@ -3,7 +3,8 @@
 //   { "timeZone": "...", "calendars": [ { "id", "name", "hexColor", "isDefaultCalendar",
 //     "events": [ { "id", "subject", "location": { "displayName" }, "categories", "isAllDay",
 //                   "start": { "dateTime", "timeZone" }, "end": { ... } } ] } ] }
-// A request without a bearer token is refused.
+// Lists come in pages of "pageSize" values (10 when the file gives none), each linking the next
+// by "@odata.nextLink". A request without a bearer token is refused.
 //   GraphServer <data file> [port]   prints the address to set as Plugin.ExchangeCalendar.GraphAddress
 using System.Net;
 using System.Net.Sockets;
@@ -77,17 +78,18 @@ public sealed class GraphServer : IDisposable
 
         var data = JsonNode.Parse(File.ReadAllText(dataFile))!;
         var calendars = data["calendars"]!.AsArray();
+        var pageSize = (int?)data["pageSize"] ?? 10;
         var path = request.Url!.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries).Select(Uri.UnescapeDataString).ToArray();
         switch (path)
         {
             case ["v1.0", "me", "calendars"]:
-                return (200, Values(calendars.Select(c => Without(c!, "events"))));
+                return (200, Page(request, pageSize, calendars.Select(c => Without(c!, "events"))));
             case ["v1.0", "me", "calendars", var id, "calendarView"]:
                 if (calendars.FirstOrDefault(c => (string)c!["id"]! == id) is not { } calendar)
                     return (404, Error("ErrorItemNotFound", "The specified object was not found in the store."));
                 var from = DateTime.Parse(request.QueryString["startDateTime"]!, null, System.Globalization.DateTimeStyles.AdjustToUniversal);
                 var to = DateTime.Parse(request.QueryString["endDateTime"]!, null, System.Globalization.DateTimeStyles.AdjustToUniversal);
-                return (200, Values(calendar["events"]!.AsArray().Where(e => Utc(e!["start"]!) < to && Utc(e!["end"]!) > from).Select(e => e!.DeepClone())));
+                return (200, Page(request, pageSize, calendar["events"]!.AsArray().Where(e => Utc(e!["start"]!) < to && Utc(e!["end"]!) > from).Select(e => e!.DeepClone())));
             case ["v1.0", "me", "mailboxSettings", "timeZone"]:
                 return (200, new JsonObject { ["value"] = (string)data["timeZone"]! });
             default:
@@ -98,7 +100,19 @@ public sealed class GraphServer : IDisposable
     static DateTime Utc(JsonNode time) => TimeZoneInfo.ConvertTimeToUtc(
         DateTime.Parse((string)time["dateTime"]!), TimeZoneInfo.FindSystemTimeZoneById((string)time["timeZone"]! ));
 
-    static JsonObject Values(IEnumerable<JsonNode> values) => new() { ["value"] = new JsonArray(values.ToArray()) };
+    static JsonObject Page(HttpListenerRequest request, int pageSize, IEnumerable<JsonNode> values)
+    {
+        var query = System.Web.HttpUtility.ParseQueryString(request.Url!.Query);
+        var skip = int.Parse(query["$skip"] ?? "0");
+        var all = values.ToArray();
+        var page = new JsonObject { ["value"] = new JsonArray(all.Skip(skip).Take(pageSize).ToArray()) };
+        if (skip + pageSize < all.Length)
+        {
+            query["$skip"] = (skip + pageSize).ToString();
+            page["@odata.nextLink"] = new UriBuilder(request.Url) { Query = query.ToString() }.Uri.ToString();
+        }
+        return page;
+    }
 
     static JsonNode Without(JsonNode node, string property)
     {

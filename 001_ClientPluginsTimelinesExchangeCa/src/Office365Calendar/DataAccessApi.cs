@@ -26,17 +26,21 @@ public class DataAccessApi
 
     public async Task<Models.Office365Calendar[]> GetCalendars(string accessToken)
     {
-        var page = await Get<Page<Models.Office365Calendar>>(accessToken, "me/calendars").ConfigureAwait(false);
-        return page.Value;
+        return await GetPages<Models.Office365Calendar>(accessToken, "me/calendars").ToArrayAsync().ConfigureAwait(false);
     }
 
-    /// <summary>The calendar's items that overlap from..to, page by page as Graph sends them.</summary>
-    public async IAsyncEnumerable<CalendarItem> GetCalendarItemsForCalendar(string accessToken, string calendarId, DateTime from, DateTime to)
+    /// <summary>The calendar's items that overlap from..to.</summary>
+    public IAsyncEnumerable<CalendarItem> GetCalendarItemsForCalendar(string accessToken, string calendarId, DateTime from, DateTime to)
     {
-        var address = $"me/calendars/{Uri.EscapeDataString(calendarId)}/calendarView?startDateTime={FormatUtc(from)}&endDateTime={FormatUtc(to)}";
+        return GetPages<CalendarItem>(accessToken, $"me/calendars/{Uri.EscapeDataString(calendarId)}/calendarView?startDateTime={FormatUtc(from)}&endDateTime={FormatUtc(to)}");
+    }
+
+    /// <summary>The values of every page, following Graph's next links.</summary>
+    private async IAsyncEnumerable<T> GetPages<T>(string accessToken, string address)
+    {
         while (address != null)
         {
-            var page = await Get<Page<CalendarItem>>(accessToken, address).ConfigureAwait(false);
+            var page = await Get<Page<T>>(accessToken, address).ConfigureAwait(false);
             foreach (var item in page.Value)
             {
                 yield return item;
