@@ -26,7 +26,10 @@ public class CustomTitleTests
     static DocumentInfo Lookup(IDocumentRetreiver retriever, string process, string title, int processId = 500) =>
         retriever.GetDocument(new ApplicationInfo { ProcessName = process, WindowTitle = title, ProcessId = processId });
 
-    /// <summary>Writes a jump-list file (DestList version 4) listing the paths, newest last.</summary>
+    /// <summary>
+    /// Writes a jump-list file (DestList version 4) listing the paths, newest last: each entry's
+    /// FILETIME at byte 100, the path's length at byte 128.
+    /// </summary>
     static void WriteJumpList(string appId, params string[] paths)
     {
         var folder = Path.Combine(TestHost.ApplicationData, "Microsoft", "Windows", "Recent", "AutomaticDestinations");
@@ -38,7 +41,7 @@ public class CustomTitleTests
         writer.Write(new byte[24]);
         for (var i = 0; i < paths.Length; i++)
         {
-            writer.Write(new byte[96]);
+            writer.Write(new byte[100]);
             writer.Write(DateTime.UtcNow.AddMinutes(i - paths.Length).ToFileTimeUtc());
             writer.Write(0);
             writer.Write(new byte[16]);

@@ -18,9 +18,11 @@ namespace JumpList
 
         /// <summary>
         /// The DestList stream: a 32-byte header (format version, entry count, ...), then each
-        /// entry: 96 bytes of ids, host name and counters, the FILETIME it was last used and its
-        /// pin state; from version 2 on, 16 more bytes; then the path's length in characters and
-        /// the path in UTF-16; from version 2 on, 4 closing bytes.
+        /// entry: an 8-byte checksum, five 16-byte fields (volume and object ids, birth ids, host
+        /// name) and three 4-byte fields (entry number and two more), so the FILETIME it was last
+        /// used is at byte 100, and its pin state at 108; from version 2 on, 16 more bytes; then
+        /// the path's length in characters (at byte 112, or 128 from version 2 on) and the path in
+        /// UTF-16; from version 2 on, 4 closing bytes.
         /// </summary>
         static List<DestListEntry> ReadDestList(BinaryReader reader)
         {
@@ -31,7 +33,7 @@ namespace JumpList
             var entries = new List<DestListEntry>();
             for (var i = 0; i < count; i++)
             {
-                reader.ReadBytes(96);
+                reader.ReadBytes(100);
                 var lastModified = new DateTimeOffset(DateTime.FromFileTimeUtc(reader.ReadInt64()));
                 reader.ReadInt32();
                 if (version > 1)
