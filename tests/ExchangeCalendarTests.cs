@@ -127,9 +127,13 @@ public sealed class ExchangeCalendarTests : IDisposable
     public void ATimelineWithNeitherCredentialsFailsWithItsError()
     {
         var timeline = (ExchangeCalendarTimeline)registry.Create(Type, "empty");
+        const string message = "Timeline is missing credentials for both ExchangeOnPremises and Office365.";
 
         var error = Assert.Throws<Exception>(() => List(timeline, Day, Day).ToArray());
-        Assert.Equal("Timeline is missing credentials for both ExchangeOnPremises and Office365.", error.Message);
+        Assert.Equal(message, error.Message);
+        var (result, dayViewError) = TestHost.DayView(registry.DayViewLoaders[Type], timeline, Day, Day.AddDays(1).AddTicks(-1));
+        Assert.Null(result);
+        Assert.Equal(message, dayViewError.Message);
     }
 
     [Fact]

@@ -45,62 +45,69 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             ThreadHelper.QueueUserWorkItem(() =>
             {
-                // Every timeline is pre-seeded with a null array so that each one has a key in the
-                // result.
-                var activitiesPerTimeline =
-                    timelinesWithTimestamps.Keys.Select(a => a).ToDictionary(a => a, a => (Activity[])null);
-
-                foreach (var timeline in timelinesWithTimestamps.Keys)
+                try
                 {
-                    // Bounds are widened to whole days, adjusted by the DST offset of each end.
-                    var from = fromLocalTime.ToSystemDateTime().FloorToWholeDays(0, fromLocalTime.CalculateDSTOffset());
+                    // Every timeline is pre-seeded with a null array so that each one has a key in the
+                    // result.
+                    var activitiesPerTimeline =
+                        timelinesWithTimestamps.Keys.Select(a => a).ToDictionary(a => a, a => (Activity[])null);
 
-                    var to = toLocalTime.ToSystemDateTime().CeilingToWholeDays(1,
-                        toLocalTime.CalculateDSTOffset());
-
-                    // Loading is repeated for each timeline because the factories must create
-                    // entities owned by that timeline, and the shared credentials are the
-                    // timeline's own.
-                    var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
-                    if (exchangeCalendarTimeline.AccessToken != null)
+                    foreach (var timeline in timelinesWithTimestamps.Keys)
                     {
-                        _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
+                        // Bounds are widened to whole days, adjusted by the DST offset of each end.
+                        var from = fromLocalTime.ToSystemDateTime().FloorToWholeDays(0, fromLocalTime.CalculateDSTOffset());
+
+                        var to = toLocalTime.ToSystemDateTime().CeilingToWholeDays(1,
+                            toLocalTime.CalculateDSTOffset());
+
+                        // Loading is repeated for each timeline because the factories must create
+                        // entities owned by that timeline, and the shared credentials are the
+                        // timeline's own.
+                        var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
+                        if (exchangeCalendarTimeline.AccessToken != null)
+                        {
+                            _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
+                        }
+
+                        var actvities = ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, GroupFactory, ActivityFactory,
+                            from, to, _office365CalenderService, _iIpe.Decrypt, _globalAppSettings.GetSnapshot().GetDayStartShift());
+
+                        // Only events lying entirely inside the widened bounds are kept; an event that
+                        // crosses either bound is dropped.
+                        activitiesPerTimeline[timeline] = actvities.Where(act => act.StartTime >= from && act.EndTime <= to)
+                            .ToArray();
+
+                        Group GroupFactory()
+                        {
+                            return _timelineEntityFactory.Create<Group>(timeline);
+                        }
+
+                        Activity ActivityFactory()
+                        {
+                            return _timelineEntityFactory.Create<Activity>(timeline);
+                        }
                     }
 
-                    var actvities = ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, GroupFactory, ActivityFactory,
-                        from, to, _office365CalenderService, _iIpe.Decrypt, _globalAppSettings.GetSnapshot().GetDayStartShift());
+                    // Each result has no folders and a null third argument.
+                    var result = activitiesPerTimeline
+                        .Select(a => a.Key)
+                        .ToDictionary(
+                            timeline => timeline,
+                            timeline => new DayViewLoadResult(
+                                activitiesPerTimeline[timeline],
+                                Array.Empty<Folder>(),
+                                null
+                            )
+                        );
 
-                    // Only events lying entirely inside the widened bounds are kept; an event that
-                    // crosses either bound is dropped.
-                    activitiesPerTimeline[timeline] = actvities.Where(act => act.StartTime >= from && act.EndTime <= to)
-                        .ToArray();
-
-                    Group GroupFactory()
-                    {
-                        return _timelineEntityFactory.Create<Group>(timeline);
-                    }
-
-                    Activity ActivityFactory()
-                    {
-                        return _timelineEntityFactory.Create<Activity>(timeline);
-                    }
+                    // The callback runs from the queued work item rather than on the caller's thread.
+                    onLoadComplete(result, null);
                 }
-
-                // Each result has no folders and a null third argument.
-                var result = activitiesPerTimeline
-                    .Select(a => a.Key)
-                    .ToDictionary(
-                        timeline => timeline,
-                        timeline => new DayViewLoadResult(
-                            activitiesPerTimeline[timeline],
-                            Array.Empty<Folder>(),
-                            null
-                        )
-                    );
-
-                // The error argument is always null here, and the callback runs from the queued
-                // work item rather than on the caller's thread.
-                onLoadComplete(result, null);
+                catch (Exception ex)
+                {
+                    // A failure while loading reports every timeline with a null result and the error.
+                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), ex);
+                }
             });
         }
     }

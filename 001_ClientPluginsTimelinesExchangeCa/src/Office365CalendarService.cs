@@ -108,6 +108,7 @@ public class Office365CalendarService
         timeline.ValidUntilUtc = office365Credentials.ValidUntilUtc.FormatIso8601();
         // The token cache is stored on the timeline as one int per byte.
         timeline.SerializedTokenCache = office365Credentials.SerializedTokenCache!.Select(b => (int)b).ToArray();
+        timeline.SerializedTokenCacheFormat = office365Credentials.SerializedTokenCacheFormat!;
 
         // This blocks on the save until it completes.
         var saveResult = _timelinesMessageClient
@@ -117,6 +118,5 @@ public class Office365CalendarService
         // The timestamp from the save result is copied back so the in-memory timeline matches the
         // stored one.
         timeline.Timestamp = saveResult.Timestamp;
-        timeline.SerializedTokenCacheFormat = office365Credentials.SerializedTokenCacheFormat!;
     }
 }

@@ -427,14 +427,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
         protected override void OnCancel()
         {
-            // The wizard is closed only when a connection attempt is in progress. When nothing is
-            // running, OnCancel does nothing here.
+            // A connection attempt in progress is cancelled first; the wizard is closed either way.
             if (cancellationTokenSource != null)
             {
                 cancellationTokenSource.Cancel();
                 cancellationTokenSource.Dispose();
-                OnCloseRequested(MessageButtons.Cancel);
             }
+
+            OnCloseRequested(MessageButtons.Cancel);
         }
 
         private bool UpdateTestConnectionCommandCanExecute()
