@@ -2,6 +2,7 @@ using System.Text.Json;
 using ClientPlugins.Timelines.GoogleCalendar;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Finkit.ManicTime.Client.Plugins.DayViewIntegration;
+using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
@@ -75,6 +76,22 @@ public sealed class GoogleCalendarTests : IDisposable
         Assert.IsType<GoogleCalendarDayViewLoader>(registry.DayViewLoaders[Type]);
         Assert.IsType<GoogleCalendarActivityFetcher>(registry.ActivityFetchers[Type]);
         Assert.IsType<AddGoogleCalendarTimelineViewModel>(registry.AddTimelineViewModelFactories[Type]());
+    }
+
+    [Fact]
+    public void TheWizardPageRaisesItsConnectionStatusAndReportsAnEditedTimelinesFailedCalendarList()
+    {
+        var page = (AddGoogleCalendarTimelineViewModel)registry.AddTimelineViewModelFactories[Type]();
+        var changed = new List<string>();
+        page.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        page.ConnectionStatusVisible = true;
+        Assert.Contains(nameof(page.ConnectionStatusVisible), changed);
+
+        var missing = Path.Combine(TestHost.NewFolder(), "missing.json");
+        Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_FILE", missing);
+        page.State = new TimelineEditorWizardState { EditedTimeline = Timeline("work") };
+        page.OnViewLoaded(false);
+        Assert.Contains(missing, TestHost.Eventually(() => page.Error)?.Message);
     }
 
     [Fact]

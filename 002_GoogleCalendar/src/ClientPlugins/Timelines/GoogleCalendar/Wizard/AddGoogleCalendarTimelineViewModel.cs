@@ -69,7 +69,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 }
 
                 connectionStatusVisible = value;
-                OnPropertyChanged(nameof(IsLastPage));
+                OnPropertyChanged(nameof(ConnectionStatusVisible));
                 OnPropertyChanged(nameof(ConnectionSuccessful));
             }
         }
@@ -170,7 +170,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                     ? Translation.Current["MainWindow_AddTimelines_GoogleCalendar_Title"]
                     : State.EditedTimeline.DisplayName;
 
-                await GetCalendarList();
+                try
+                {
+                    await GetCalendarList();
+                }
+                catch (Exception exception)
+                {
+                    Error = exception;
+                }
             }
 
             AuthorizeCommand.CanExecute = isNewTimeline;
@@ -178,6 +185,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         private async void AuthorizeCommandHandler()
         {
+            Error = null;
             IsRefreshing = true;
 
             try
@@ -303,8 +311,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // refuses to move on.
             timeline.UpdateInterval = TimeSpan.FromMinutes(1);
 
-            // CalendarList is null if the list was never loaded, in which case this throws.
-            var calendarsToShow = CalendarList.Where(n => n.IsChecked).ToArray();
+            // CalendarList is null if the list was never loaded; no calendar is checked then.
+            var calendarsToShow = (CalendarList ?? Array.Empty<GoogleCalendarListItem>()).Where(n => n.IsChecked).ToArray();
 
             if (!calendarsToShow.Any())
             {
@@ -339,14 +347,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         protected override void OnCancel()
         {
-            // Cancel only has an effect while sign-in is in progress; the cancellation token
-            // source exists only between the start of sign-in and its finally block.
+            // A sign-in in progress is cancelled first (the cancellation token source exists only
+            // between the start of sign-in and its finally block); the wizard is closed either way.
             if (cancellationTokenSource != null)
             {
                 cancellationTokenSource.Cancel();
                 cancellationTokenSource.Dispose();
-                OnCloseRequested(MessageButtons.Cancel);
             }
+
+            OnCloseRequested(MessageButtons.Cancel);
         }
     }
 }
