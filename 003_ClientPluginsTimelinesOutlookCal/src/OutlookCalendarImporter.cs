@@ -76,10 +76,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     {
                         var group = getNewGroup();
                         group.Color = OutlookGroups.MapOutlookColorToColor((int)Invoke(item, "Color", BindingFlags.GetProperty));
-                        // SourceId takes whatever DisplayName the fresh group had before the name
-                        // is overwritten on the next line.
-                        group.SourceId = group.DisplayName;
+                        // Source id, display name and key are all the category's name.
                         group.DisplayName = Invoke(item, "Name", BindingFlags.GetProperty).ToString();
+                        group.SourceId = group.DisplayName;
                         group.DisplayKey = group.DisplayName;
                         groups.Add(group);
                     }
@@ -131,10 +130,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                         // Timed events must overlap the period and have positive length; all-day
                         // events pass only when their unshifted start is on or before the period's
-                        // shifted start date.
+                        // shifted start date and their unshifted end is after it.
                         if (!allDayEvent && !(start > to || end < from || end <= start) ||
                             allDayEvent &&
-                            DateTimeHelper.FromUnshiftedDateTime(start) <= DayStartShiftAppSettingsExtensions.AsStartDate(from, dayStartShift))
+                            DateTimeHelper.FromUnshiftedDateTime(start) <= DayStartShiftAppSettingsExtensions.AsStartDate(from, dayStartShift) &&
+                            DateTimeHelper.FromUnshiftedDateTime(end) > DayStartShiftAppSettingsExtensions.AsStartDate(from, dayStartShift))
                         {
                             var title = Invoke(outlookCalendarItem, "Subject", BindingFlags.GetProperty).ToString();
 
@@ -218,6 +218,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         outlookCalendarItem = Invoke(recursiveOutlookCalendarItem, "GetNext", BindingFlags.InvokeMethod);
                     }
 
+                    Marshal.ReleaseComObject(recursiveOutlookCalendarItem);
                     Marshal.ReleaseComObject(outlookCalendarItems);
                     Marshal.ReleaseComObject(outlookCalendarFolder);
                 }
