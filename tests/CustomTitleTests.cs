@@ -132,13 +132,17 @@ public class CustomTitleTests
     [Fact]
     public void WithJumpListsOnTheDocumentIsTheRecentFilesFullPath()
     {
-        WriteJumpList("1a2b3c", "/home/user/old/Quarterly.docx", "/home/user/docs/Quarterly.docx", "/home/user/docs/Quarterly.v2.docx", "/home/user/docs/Quarterly2.docx");
+        WriteJumpList("1a2b3c", "/home/user/old/Budget.docx", "/home/user/old/Quarterly.docx", "/home/user/docs/Quarterly.docx", "/home/user/docs/Quarterly.v2.docx", "/home/user/docs/Quarterly2.docx");
         WriteJumpList("4d5e6f", "/home/user/docs/Quarterly.docx.bak");
         var (host, retriever) = Start(true, "winword\t(.+) - Word");
         using (host)
         {
             var document = Lookup(retriever, "WINWORD", "Quarterly - Word", 901);
             Assert.Equal(("Quarterly", "/home/user/docs/Quarterly.docx"), (document.DocumentGroupName, document.DocumentName));
+
+            // The process's jump list, rewritten since, is searched as it now stands.
+            WriteJumpList("1a2b3c", "/home/user/old/Budget.docx", "/home/user/docs/Budget.docx");
+            Assert.Equal("/home/user/docs/Budget.docx", Lookup(retriever, "WINWORD", "Budget - Word", 901).DocumentName);
         }
     }
 

@@ -77,7 +77,7 @@ namespace Plugins.CustomTitle
 		{
 			UpdateAutomaticDestinations(destinationWithTimestamp);
 
-			var result = GetFromAutomaticDestinations(applicationName, destinationWithTimestamp);
+			var result = GetFromAutomaticDestinations(applicationName, _AutomaticDestinations.GetValueOrDefault(destinationWithTimestamp.AutomaticDestination.AppId.AppId) ?? destinationWithTimestamp);
 
 			if (result.IsNull() == false)
 				return result;
