@@ -21,20 +21,20 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly Office365Credentials _credentials;
-        private readonly Office365CalendarService _office365CalenderService;
-        private readonly IPE _iIpe;
+        private readonly Office365CalendarService _office365CalendarService;
+        private readonly IPE _passwordProtector;
         private readonly GlobalAppSettings _globalAppSettings;
 
         public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
-            Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            Office365CalendarService office365CalendarService,
+            IPE passwordProtector,
             GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
-            _office365CalenderService = office365CalenderService;
-            _iIpe = iIpe;
+            _office365CalendarService = office365CalendarService;
+            _passwordProtector = passwordProtector;
             _globalAppSettings = globalAppSettings;
         }
 
@@ -56,7 +56,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // OrderBy buffers the whole loaded sequence, so nothing is yielded until all events in
             // the range have been loaded and sorted.
             foreach (var activity in ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, GroupFactory, ActivityFactory,
-                    startDate.AsStartDateTime(dayStartShift), endDate.AsEndDateTime(dayStartShift), _office365CalenderService, _iIpe.Decrypt, dayStartShift)
+                    startDate.AsStartDateTime(dayStartShift), endDate.AsEndDateTime(dayStartShift), _office365CalendarService, _passwordProtector.Decrypt, dayStartShift)
                 .OrderBy(a => a.EndTime))
             {
                 yield return activity;

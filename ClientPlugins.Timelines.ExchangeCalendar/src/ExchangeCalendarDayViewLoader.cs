@@ -22,20 +22,20 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly Office365Credentials _credentials;
-        private readonly Office365CalendarService _office365CalenderService;
-        private readonly IPE _iIpe;
+        private readonly Office365CalendarService _office365CalendarService;
+        private readonly IPE _passwordProtector;
         private readonly GlobalAppSettings _globalAppSettings;
 
         public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
-            Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            Office365CalendarService office365CalendarService,
+            IPE passwordProtector,
             GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
-            _office365CalenderService = office365CalenderService;
-            _iIpe = iIpe;
+            _office365CalendarService = office365CalendarService;
+            _passwordProtector = passwordProtector;
             _globalAppSettings = globalAppSettings;
         }
 
@@ -50,7 +50,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     // Every timeline is pre-seeded with a null array so that each one has a key in the
                     // result.
                     var activitiesPerTimeline =
-                        timelinesWithTimestamps.Keys.Select(a => a).ToDictionary(a => a, a => (Activity[])null);
+                        timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (Activity[])null);
 
                     foreach (var timeline in timelinesWithTimestamps.Keys)
                     {
@@ -69,12 +69,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                             _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
                         }
 
-                        var actvities = ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, GroupFactory, ActivityFactory,
-                            from, to, _office365CalenderService, _iIpe.Decrypt, _globalAppSettings.GetSnapshot().GetDayStartShift());
+                        var activities = ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, GroupFactory, ActivityFactory,
+                            from, to, _office365CalendarService, _passwordProtector.Decrypt, _globalAppSettings.GetSnapshot().GetDayStartShift());
 
                         // Only events lying entirely inside the widened bounds are kept; an event that
                         // crosses either bound is dropped.
-                        activitiesPerTimeline[timeline] = actvities.Where(act => act.StartTime >= from && act.EndTime <= to)
+                        activitiesPerTimeline[timeline] = activities.Where(act => act.StartTime >= from && act.EndTime <= to)
                             .ToArray();
 
                         Group GroupFactory()

@@ -19,7 +19,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
   /// Exchange when stored credentials exist, otherwise Office 365.
   /// </summary>
   public static class ExchangeCalendarImporter {
-    public static Activity[] GetEvents(ExchangeCalendarTimeline timeline, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalenderService, Func<string, string> decryptPassword, TimeSpan dayStartShift) {
+    public static Activity[] GetEvents(ExchangeCalendarTimeline timeline, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalendarService, Func<string, string> decryptPassword, TimeSpan dayStartShift) {
       // On-premises settings win when both username and encrypted password are present, even if an
       // access token is also set.
       if (timeline.Properties.TryGetValue(Constants.ExchangeOnPremisesSettingsUsername, out var username) &&
@@ -35,8 +35,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
       if (timeline.AccessToken != null) {
         // The calendar fetch is started before the timezone call so both run together; both are
         // then blocked on with Result.
-        var getCalendarsWithItems = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync();
-        var timezoneSetting = office365CalenderService.GetTimezoneSetting(timeline).Result;
+        var getCalendarsWithItems = office365CalendarService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync();
+        var timezoneSetting = office365CalendarService.GetTimezoneSetting(timeline).Result;
 
         var calendarsArray = getCalendarsWithItems.Result;
 
@@ -79,7 +79,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
           activity.SourceId = calendarItem.Id;
           // Display name is the subject, then " [location]" when set, then " (cat1, cat2)" when
           // categories exist.
-          activity.DisplayName = $"{calendarItem.Subject}{(string.IsNullOrEmpty(calendarItem.Location?.DisplayName) ? "" : $" [{calendarItem.Location.DisplayName}]")}{(calendarItem.Categories is not null && calendarItem.Categories.Count > 0 ? $" ({string.Join(", ", (List<object>)calendarItem.Categories)})" : "")}";
+          activity.DisplayName = $"{calendarItem.Subject}{(string.IsNullOrEmpty(calendarItem.Location?.DisplayName) ? "" : $" [{calendarItem.Location.DisplayName}]")}{(calendarItem.Categories is not null && calendarItem.Categories.Count > 0 ? $" ({string.Join(", ", calendarItem.Categories)})" : "")}";
           var description = calendarItem.Subject;
           activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(description);
           activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(description);

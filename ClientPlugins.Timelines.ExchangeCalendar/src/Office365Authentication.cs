@@ -18,7 +18,7 @@ public class Office365Authentication
     byte[]? serializedCache;
 
     /// <summary>
-    /// Passed with the cache so stored data records the MSAL v3 format written by CacheDidChange2.
+    /// Passed with the cache so stored data records the MSAL v3 format written by CaptureCache.
     /// </summary>
     const string TokenCacheFormat = "MsalV3";
 
@@ -37,7 +37,7 @@ public class Office365Authentication
         
         // Hooked before the interactive call so the new token is captured into serializedCache
         // before SetGlobalCredentials runs.
-        publicClientApplication.UserTokenCache.SetAfterAccess(CacheDidChange2);
+        publicClientApplication.UserTokenCache.SetAfterAccess(CaptureCache);
         
         AuthenticationResult result = await publicClientApplication.AcquireTokenInteractive(AuthenticationConstants.GraphScopes).ExecuteAsync(cancellationToken);
         
@@ -64,13 +64,13 @@ public class Office365Authentication
 
             // Before-access restores the saved cache; without it GetAccountsAsync finds no
             // accounts.
-            publicClientApplication.UserTokenCache.SetBeforeAccess(CacheDidChange);
+            publicClientApplication.UserTokenCache.SetBeforeAccess(RestoreCache);
 
             var accounts = await publicClientApplication.GetAccountsAsync().ConfigureAwait(false);
 
             // Registered after loading accounts so the silent acquisition's refreshed tokens are
             // captured.
-            publicClientApplication.UserTokenCache.SetAfterAccess(CacheDidChange2);
+            publicClientApplication.UserTokenCache.SetAfterAccess(CaptureCache);
 
             // With no stored account FirstOrDefault gives null, which MSAL answers with
             // MsalUiRequiredException, falling into the interactive path.
@@ -89,7 +89,7 @@ public class Office365Authentication
         }
     }
 
-    void CacheDidChange(TokenCacheNotificationArgs args)
+    void RestoreCache(TokenCacheNotificationArgs args)
     {
         if (serializedCache != null)
         {
@@ -117,7 +117,7 @@ public class Office365Authentication
     // Triggered by
     // * when new token is acquired by MSAL.
     // * when token is retrieved from the cache (MSAL V3 internally handles refresh of access tokens)
-    void CacheDidChange2(TokenCacheNotificationArgs args)
+    void CaptureCache(TokenCacheNotificationArgs args)
     {
         // Skips rewriting when nothing changed, so unchanged reads keep the prior bytes.
         if (args.HasStateChanged)

@@ -53,8 +53,7 @@ public class Office365CalendarService
     public async Task<Office365Calendar[]> GetCalendars(ExchangeCalendarTimeline timeline = null)
     {
         await EnsureCredentialsAreValid(timeline!).ConfigureAwait(false);
-        var response = await office365ApiService.GetCalendars(office365Credentials.AccessToken!).ConfigureAwait(false);
-        return response;
+        return await office365ApiService.GetCalendars(office365Credentials.AccessToken!).ConfigureAwait(false);
     }
 
     public async Task<Office365CalendarViewModelItem[]> GetCalendarViewModelItems()
@@ -75,8 +74,7 @@ public class Office365CalendarService
     public async Task<Office365TimeZone> GetTimezoneSetting(ExchangeCalendarTimeline timeline = null)
     {
         await EnsureCredentialsAreValid(timeline!).ConfigureAwait(false);
-        var result = await office365ApiService.GetCalendarTimeZoneSetting(office365Credentials.AccessToken!).ConfigureAwait(false);
-        return result;
+        return await office365ApiService.GetCalendarTimeZoneSetting(office365Credentials.AccessToken!).ConfigureAwait(false);
     }
 
     private async Task EnsureCredentialsAreValid(ExchangeCalendarTimeline timeline, CancellationToken cancellationToken = default)

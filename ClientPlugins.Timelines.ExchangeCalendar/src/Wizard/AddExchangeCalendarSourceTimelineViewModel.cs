@@ -24,7 +24,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private readonly ITimelineFactory timelineFactory;
         private readonly Office365Authentication office365Authentication;
         private readonly Office365Credentials credentials;
-        private readonly Office365CalendarService office365CalenderService;
+        private readonly Office365CalendarService office365CalendarService;
 
         private bool allowAutomaticLogin;
         private DelegateCommand testConnectionCommand;
@@ -189,12 +189,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             ITimelineFactory timelineFactory,
             Office365Credentials credentials,
             Office365Authentication authentication,
-            Office365CalendarService office365CalenderService)
+            Office365CalendarService office365CalendarService)
         {
             this.timelineFactory = timelineFactory;
             this.credentials = credentials;
             office365Authentication = authentication;
-            this.office365CalenderService = office365CalenderService;
+            this.office365CalendarService = office365CalendarService;
 
             Name = Translation.Current[TKeys.ExchangeCalendar_Title];
             Title = Translation.Current[TKeys.ExchangeCalendar_Title];
@@ -259,8 +259,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 cancellationTokenSource = new CancellationTokenSource();
                 // The first argument is true unless automatic login was allowed. On a new timeline
                 // this means true.
-                var task = office365Authentication.RefreshTokenSilentlyAsync(allowAutomaticLogin == false, cancellationTokenSource.Token).ConfigureAwait(continueOnCapturedContext: false);
-                await task;
+                await office365Authentication.RefreshTokenSilentlyAsync(allowAutomaticLogin == false, cancellationTokenSource.Token).ConfigureAwait(continueOnCapturedContext: false);
 
                 // Calendars are fetched only after the token refresh has finished, because the
                 // fetch uses those credentials.
@@ -291,7 +290,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
         private async Task TestExchangeConnection()
         {
-            CalendarList = await office365CalenderService.GetCalendarViewModelItems();
+            CalendarList = await office365CalendarService.GetCalendarViewModelItems();
 
             var timeline = (ExchangeCalendarTimeline)State.EditedTimeline;
 
