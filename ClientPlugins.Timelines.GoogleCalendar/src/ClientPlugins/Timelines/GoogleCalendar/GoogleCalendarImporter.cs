@@ -44,8 +44,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                     // An all-day event is kept only when it starts no later than the period's
                     // shifted day start and ends no earlier than the shifted start of the end day,
                     // so it covers the day.
-                    if (DateTimeHelper.FromUnshiftedDateTime(x.StartTime.DateTime) > from.AsStartDate((TimeSpan)dayStartShift)) return false;
-                    return !(DateTimeHelper.FromUnshiftedDateTime(x.EndTime.DateTime) < to.AsStartDate((TimeSpan)dayStartShift));
+                    if (DateTimeHelper.FromUnshiftedDateTime(x.StartTime.DateTime) > from.AsStartDate(dayStartShift)) return false;
+                    return !(DateTimeHelper.FromUnshiftedDateTime(x.EndTime.DateTime) < to.AsStartDate(dayStartShift));
                 }).Select(calendarEvent =>
                 {
                     var activity = createActivity();

@@ -8,7 +8,6 @@ using Google.Apis.Auth.OAuth2;
 using Google.Apis.Auth.OAuth2.Flows;
 using Google.Apis.Calendar.v3;
 using Google.Apis.Calendar.v3.Data;
-using Google.Apis.Http;
 using Google.Apis.Util.Store;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Finkit.ManicTime.Shared.Helpers;
@@ -57,10 +56,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
                 // The timeline key is the user key in the store, so each timeline keeps its own
                 // sign-in; when no stored token exists this opens a browser for consent.
-                var credentials = await GoogleWebAuthorizationBroker.AuthorizeAsync(clientSecrets, scopes, timelineKey,
+                return await GoogleWebAuthorizationBroker.AuthorizeAsync(clientSecrets, scopes, timelineKey,
                     cancellationToken, _cachedCredentialDataStore).ConfigureAwait(false);
-
-                return credentials;
             }
             catch (ArgumentException)
             {
@@ -78,16 +75,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             }
 
             var service = await GetCalendarService(timelineKey).ConfigureAwait(false);
-            var calendarEventGroups = await GoogleApiService.GetCalendarEventsAsync(service, from, to, calendarIds, CalendarColors).ConfigureAwait(false);
-            return calendarEventGroups;
+            return await GoogleApiService.GetCalendarEventsAsync(service, from, to, calendarIds, CalendarColors).ConfigureAwait(false);
         }
 
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
         {
             var service = await GetCalendarService(timelineKey).ConfigureAwait(false);
-            var calendarEventGroups = (await GoogleApiService.GetCalendarListAsync(service))
+            return (await GoogleApiService.GetCalendarListAsync(service))
                 .Items.Select(ToCalendarListItem).ToArray();
-            return calendarEventGroups;
         }
 
         private async Task EnsureColorsListRetrieved(string timelineKey)
@@ -103,7 +98,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             var credentials = await GetCredentialsAsync(timelineKey, new CancellationToken());
             return new CalendarService(new Google.Apis.Services.BaseClientService.Initializer
             {
-                HttpClientInitializer = (IConfigurableHttpClientInitializer) credentials,
+                HttpClientInitializer = credentials,
                 ApplicationName = "ManicTime Google Calendar Sync Plugin"
             });
         }

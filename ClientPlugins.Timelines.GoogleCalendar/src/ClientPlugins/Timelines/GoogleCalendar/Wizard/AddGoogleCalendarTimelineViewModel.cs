@@ -23,7 +23,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         private readonly ITimelineFactory timelineFactory;
         private readonly GoogleCalendarService googleCalendarService;
         private DelegateCommand authorizeCommand;
-        private string oAuthStatus;
+        private string title;
         private bool connectionStatusVisible;
         private Exception error;
         private GoogleCalendarListItem[] calendarList;
@@ -45,15 +45,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         public string Title
         {
-            get { return oAuthStatus; }
+            get { return title; }
             set
             {
-                if (oAuthStatus == value)
+                if (title == value)
                 {
                     return;
                 }
 
-                oAuthStatus = value;
+                title = value;
                 OnPropertyChanged(nameof(Title));
             }
         }
@@ -269,11 +269,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         private async Task<bool> GetCredentials(CancellationToken cancellationToken)
         {
-            var credential = await googleCalendarService.GetCredentialsAsync(timelineKey, cancellationToken);
+            credential = await googleCalendarService.GetCredentialsAsync(timelineKey, cancellationToken);
 
-            this.credential = credential;
-
-            return this.credential != null;
+            return credential != null;
         }
 
         private bool GetConnectionStatus()
