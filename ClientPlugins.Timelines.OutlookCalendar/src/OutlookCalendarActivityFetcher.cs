@@ -39,7 +39,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 OutlookCalendarTimeline outlookCalendarTimeline = (OutlookCalendarTimeline)timeline;
                 // Each day's bounds are shifted by the configured day start, so one day's window
                 // can reach into the next calendar date.
-                var events = OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars, outlookCalendarTimeline.UseCategories, () => m_timelineEntityFactory.Create<Group>(outlookCalendarTimeline), () => m_timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), WindowsDayStartShiftHelper.AsStartDateTime(date, (TimeSpan)dayStartShift), WindowsDayStartShiftHelper.AsEndDateTime(date, (TimeSpan)dayStartShift), (TimeSpan)dayStartShift);
+                var events = OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars, outlookCalendarTimeline.UseCategories, () => m_timelineEntityFactory.Create<Group>(outlookCalendarTimeline), () => m_timelineEntityFactory.Create<Activity>(outlookCalendarTimeline), WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShift), WindowsDayStartShiftHelper.AsEndDateTime(date, dayStartShift), dayStartShift);
                 // Within a day, events are ordered by end time, latest first, to match the
                 // newest-first order of the days.
                 foreach (var outlookCalendarEvent in events.OrderByDescending(a => a.EndTime))

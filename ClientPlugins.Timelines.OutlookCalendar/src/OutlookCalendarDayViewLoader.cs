@@ -52,7 +52,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                                () => m_timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
                                                fromLocalTime,
                                                toLocalTime,
-                                               (TimeSpan)m_globalAppSettings.GetSnapshot().GetDayStartShift()),
+                                               m_globalAppSettings.GetSnapshot().GetDayStartShift()),
                                            new Folder[0],
                                            null)), null);
                         }

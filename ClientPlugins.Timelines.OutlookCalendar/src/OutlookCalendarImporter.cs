@@ -116,9 +116,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     // recurring occurrences are expanded inside the restricted set.
                     Invoke(outlookCalendarItems, "Sort", BindingFlags.InvokeMethod, "[Start]", false);
                     Invoke(outlookCalendarItems, "IncludeRecurrences", BindingFlags.SetProperty, true);
-                    var recursiveOutlookCalendarItem =
+                    var restrictedOutlookCalendarItems =
                         Invoke(outlookCalendarItems, "Restrict", BindingFlags.InvokeMethod, restriction);
-                    var outlookCalendarItem = Invoke(recursiveOutlookCalendarItem, "GetFirst", BindingFlags.InvokeMethod);
+                    var outlookCalendarItem = Invoke(restrictedOutlookCalendarItems, "GetFirst", BindingFlags.InvokeMethod);
                     // Created anew for each calendar, so identical subjects in two calendars
                     // produce two separate groups.
                     var categoryGroups = new System.Collections.Generic.Dictionary<string, Group>();
@@ -153,21 +153,20 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                     break;
                                 default:
                                 {
-                                    var categoryTitle = title;
                                     // Keyed by lowercased subject, so "Standup" and "standup"
                                     // share a group named after whichever came first.
-                                    var categoryGroup = categoryGroups.ContainsKey(categoryTitle.ToLower()) == false
+                                    var categoryGroup = categoryGroups.ContainsKey(title.ToLower()) == false
                                         ? getNewGroup()
                                         : null;
                                     if (categoryGroup != null)
                                     {
-                                        categoryGroup.DisplayName = categoryTitle;
+                                        categoryGroup.DisplayName = title;
                                         categoryGroup.DisplayKey = categoryGroup.DisplayName;
-                                        categoryGroup.Color = RandomColorGenerator.GetRandomColor(categoryTitle);
-                                        categoryGroup.SourceId = categoryTitle;
-                                        categoryGroups.Add(categoryTitle.ToLower(), categoryGroup);
+                                        categoryGroup.Color = RandomColorGenerator.GetRandomColor(title);
+                                        categoryGroup.SourceId = title;
+                                        categoryGroups.Add(title.ToLower(), categoryGroup);
                                     }
-                                    activity.Group = categoryGroups[categoryTitle.ToLower()];
+                                    activity.Group = categoryGroups[title.ToLower()];
                                     break;
                                 }
                             }
@@ -185,10 +184,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                 : "";
                             // Overwritten a few lines below; only the combined tooltip remains.
                             activity.TooltipDescription = bodyDescription;
-                            var description = bodyDescription;
-                            activity.DetailsDescription = ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, description);
+                            activity.DetailsDescription = ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, bodyDescription);
                             activity.TooltipDescription =
-                                ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(activity.DisplayName, description);
+                                ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(activity.DisplayName, bodyDescription);
                             if (allDayEvent)
                             {
                                 // All-day events fill the whole requested period and are marked
@@ -215,10 +213,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         // Each item is released before fetching the next, so COM references do not
                         // build up during long enumerations.
                         Marshal.ReleaseComObject(outlookCalendarItem);
-                        outlookCalendarItem = Invoke(recursiveOutlookCalendarItem, "GetNext", BindingFlags.InvokeMethod);
+                        outlookCalendarItem = Invoke(restrictedOutlookCalendarItems, "GetNext", BindingFlags.InvokeMethod);
                     }
 
-                    Marshal.ReleaseComObject(recursiveOutlookCalendarItem);
+                    Marshal.ReleaseComObject(restrictedOutlookCalendarItems);
                     Marshal.ReleaseComObject(outlookCalendarItems);
                     Marshal.ReleaseComObject(outlookCalendarFolder);
                 }

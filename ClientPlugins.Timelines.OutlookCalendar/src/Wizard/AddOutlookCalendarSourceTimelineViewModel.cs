@@ -173,7 +173,7 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
         return Task.Run(CheckStatus);
     }
 
-    private OutlookCalendar Selector(OutlookCalendarModelItem a)
+    private OutlookCalendar ToOutlookCalendar(OutlookCalendarModelItem a)
     {
         return new OutlookCalendar
         {
@@ -199,12 +199,12 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
     {
         try
         {
-            var selectedCalendarsPath = OutlookCalendars
+            var selectedCalendars = OutlookCalendars
                 .Where(a => a.IsChecked)
-                .Select(Selector)
+                .Select(ToOutlookCalendar)
                 .ToList();
 
-            if (selectedCalendarsPath.Count() == 0)
+            if (selectedCalendars.Count() == 0)
                 return false;
 
             OutlookCalendarTimeline timeline;
@@ -224,15 +224,15 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
             timeline.SourceAddress = "";
 
             OutlookCalendarImporter.GetEvents(
-                selectedCalendarsPath,
+                selectedCalendars,
                 UseCategories,
                 () => _timelineEntityFactory.Create<Group>(timeline),
                 () => _timelineEntityFactory.Create<Activity>(timeline),
                 Clock.Now().Date, 
-                Clock.Now().AddDays(0).Date,
-                (TimeSpan)_globalAppSettings.GetSnapshot().GetDayStartShift());
+                Clock.Now().Date,
+                _globalAppSettings.GetSnapshot().GetDayStartShift());
 
-            timeline.OutlookCalendars = selectedCalendarsPath;
+            timeline.OutlookCalendars = selectedCalendars;
             timeline.UseCategories = UseCategories;
 
             if (State.EditedTimeline == null)
