@@ -34,11 +34,11 @@ internal static class DocumentReader
         // Strings are length-prefixed and decoded with the reader's UTF-8 encoding.
         var fileName = r.ReadString();
         var rootPath = r.ReadString();
-        var changedDate = new DateTime(r.ReadInt64());
-        var id = r.ReadInt32();
-        var serialNumber = r.ReadString();
-        var caseNumber = r.ReadString().Trim();
-        return new DocumentFile(rootPath, fileName, changedDate, id, serialNumber, caseNumber);
+        var lastWriteTime = new DateTime(r.ReadInt64());
+        var version = r.ReadInt32();
+        var category = r.ReadString();
+        var revision = r.ReadString().Trim();
+        return new DocumentFile(rootPath, fileName, lastWriteTime, version, category, revision);
     }
 
 

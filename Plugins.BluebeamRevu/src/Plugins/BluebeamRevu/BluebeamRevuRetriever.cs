@@ -16,7 +16,7 @@ namespace Plugins.BluebeamRevu
         /// Holds the UTC last write time of each version's data file when it was parsed. A reload
         /// happens only when that stamp differs.
         /// </summary>
-        private readonly Dictionary<int, DateTime> Cached = new Dictionary<int, DateTime>();
+        private readonly Dictionary<int, DateTime> LastWriteTimeByVersion = new Dictionary<int, DateTime>();
 
         /// <summary>
         /// Maps each major version to its entries, keyed by file name, as the title shows it. When names
@@ -156,7 +156,7 @@ namespace Plugins.BluebeamRevu
 
             // Skips the costly re-read while a map exists and the file's write time is unchanged.
             if (RevuDocumentListByVersion.GetValueOrDefault(version) != null &&
-                Cached.GetValueOrDefault(version) == f.LastWriteTimeUtc)
+                LastWriteTimeByVersion.GetValueOrDefault(version) == f.LastWriteTimeUtc)
             {
                 return;
             }
@@ -177,7 +177,7 @@ namespace Plugins.BluebeamRevu
 
             // The stamp is recorded only after the map is built, so an exception while building
             // leaves the next call to retry.
-            Cached[version] = f.LastWriteTimeUtc;
+            LastWriteTimeByVersion[version] = f.LastWriteTimeUtc;
         }
 
         /// <summary>
@@ -213,8 +213,7 @@ namespace Plugins.BluebeamRevu
             var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             // For example, version 21 gives ApplicationData +
             // "Bluebeam/Revu/21/RevuDocuments.dat".
-            var revuDataPath = Path.Combine(Path.Combine(appData, $"Bluebeam/Revu/{version}"), "RevuDocuments.dat");
-            return revuDataPath;
+            return Path.Combine(Path.Combine(appData, $"Bluebeam/Revu/{version}"), "RevuDocuments.dat");
         }
     }
 }
