@@ -26,10 +26,10 @@ namespace Plugins.CustomTitle
 
             var appSettingsSnapshot = appSettings.GetSnapshot();
 
-            var customTitleDirectory = Path.Combine(appSettingsSnapshot.DataDir(), "CustomTitle");
+            var oldRulesFilePath = Path.Combine(appSettingsSnapshot.DataDir(), "CustomTitle");
             // Migration runs before the default file is written; reversing them would make the new
             // path always exist, so an edited old file would never replace it.
-            MoveCustomTitleRulesToNewLocationIfShould(customTitleDirectory, customTitleRetreiver.GetLocalRulesFilePath());
+            MoveCustomTitleRulesToNewLocationIfShould(oldRulesFilePath, customTitleRetreiver.GetLocalRulesFilePath());
             EnsureLocalRulesFileExists(customTitleRetreiver.GetLocalRulesFilePath());
 
             disposable = appSettings.SafeSubscribe(GlobalAppSettingsChanged);
@@ -47,22 +47,22 @@ namespace Plugins.CustomTitle
             jumpListRecentFileRetriever.SetIsEnabled(isEnabled ?? false);
         }
 
-        private void MoveCustomTitleRulesToNewLocationIfShould(string customTitleDirectory, string localRulesFilePath)
+        private void MoveCustomTitleRulesToNewLocationIfShould(string oldRulesFilePath, string localRulesFilePath)
         {
             try
             {
                 // The old rules sit in a file at this path, not a directory, so File.Exists is the
                 // check used.
-                if (!File.Exists(customTitleDirectory))
+                if (!File.Exists(oldRulesFilePath))
                 {
                     return;
                 }
 
                 // An old file equal to the default text holds no user edits and is dropped instead
                 // of moved.
-                if (File.ReadAllText(customTitleDirectory) == Resource.LocalizedText)
+                if (File.ReadAllText(oldRulesFilePath) == Resource.LocalizedText)
                 {
-                    File.Delete(customTitleDirectory);
+                    File.Delete(oldRulesFilePath);
                     return;
                 }
 
@@ -73,13 +73,13 @@ namespace Plugins.CustomTitle
                     if (File.ReadAllText(localRulesFilePath) == Resource.LocalizedText)
                     {
                         File.Delete(localRulesFilePath);
-                        File.Move(customTitleDirectory, localRulesFilePath);
+                        File.Move(oldRulesFilePath, localRulesFilePath);
                     }
                 }
                 else
                 {
                     DirectoryCreateIfNotExist(localRulesFilePath);
-                    File.Move(customTitleDirectory, localRulesFilePath);
+                    File.Move(oldRulesFilePath, localRulesFilePath);
                 }
             }
             catch (Exception exception)

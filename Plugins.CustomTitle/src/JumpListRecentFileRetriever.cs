@@ -38,7 +38,7 @@ namespace Plugins.CustomTitle
 
 			// Disabling leaves the provider registered.
 			if (enabled)
-				EnableIfFailed();
+				RegisterEncodingProvider();
 		}
 
 		/// <summary>
@@ -91,9 +91,7 @@ namespace Plugins.CustomTitle
 			// no longer loaded.
 			var appId = _NumericIndexToAppId.GetValueOrDefault(numericIndex);
 
-			var automaticDestination = appId is null ? null : _AutomaticDestinations.GetValueOrDefault(appId);
-
-			return automaticDestination;
+			return appId is null ? null : _AutomaticDestinations.GetValueOrDefault(appId);
 		}
 
 		private (string, string, DateTimeOffset?) GetFromAutomaticDestinations(string applicationName, params AutomaticDestinationWithTimestamp[] destinationsWithTimestamp)
@@ -157,11 +155,9 @@ namespace Plugins.CustomTitle
 			// A single known file skips the age and name filter applied to the directory scan.
 			if (fullName is not null)
 			{
-				var directoryFileInfo = new FileInfo(fullName);
+				var fileInfo = new FileInfo(fullName);
 
-				var fileWithTimestampAndAppId = DestinationFile.Create(fullName, directoryFileInfo.LastWriteTime);
-
-				return new DestinationFile[] { fileWithTimestampAndAppId };
+				return new DestinationFile[] { DestinationFile.Create(fullName, fileInfo.LastWriteTime) };
 			}
 
 			var resolvedPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), $"Microsoft{Path.DirectorySeparatorChar}Windows{Path.DirectorySeparatorChar}Recent{Path.DirectorySeparatorChar}AutomaticDestinations");
@@ -170,12 +166,10 @@ namespace Plugins.CustomTitle
 
 			var automaticDestinationFiles = directoryInfo.GetFiles("*.automaticDestinations-ms");
 
-			var automaticDestinationsFilesFromDirectory = automaticDestinationFiles.Select(_ => DestinationFile.Create(_.FullName, _.LastWriteTime)).Where(LastWriteTimeInExpirationDate).ToArray();
-
-			return automaticDestinationsFilesFromDirectory;
+			return automaticDestinationFiles.Select(_ => DestinationFile.Create(_.FullName, _.LastWriteTime)).Where(LastWriteTimeInExpirationDate).ToArray();
 		}
 
-		private void EnableIfFailed()
+		private void RegisterEncodingProvider()
 		{
 			// Registration is process-wide; the flag under the lock keeps repeated enabling from
 			// registering again.
