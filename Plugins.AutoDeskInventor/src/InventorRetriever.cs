@@ -37,12 +37,12 @@ public class InventorRetriever : DocumentRetreiverBase
 
     private DocumentInfo? GetData()
     {
-        dynamic? invDocument = null;
+        dynamic? invApplication = null;
 
         try
         {
-            invDocument = MarshalEx.GetActiveObject("Inventor.Application");
-            dynamic? doc = ReflectionDynamicWrapperExtension.Wrap(invDocument).ActiveDocument;
+            invApplication = MarshalEx.GetActiveObject("Inventor.Application");
+            dynamic? doc = ReflectionDynamicWrapperExtension.Wrap(invApplication).ActiveDocument;
 
             dynamic? documentFullFileName = ReflectionDynamicWrapperExtension.Wrap(doc).FullFileName;
             // When no file name comes back, nothing is reported for the application.
@@ -63,8 +63,8 @@ public class InventorRetriever : DocumentRetreiverBase
         {
             // This releases every reference to the application object, even when reading the
             // document throws.
-            if (invDocument != null)
-                Marshal.FinalReleaseComObject(invDocument);
+            if (invApplication != null)
+                Marshal.FinalReleaseComObject(invApplication);
         }
     }
 }
