@@ -107,7 +107,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
     /// Shared "all events" group with a white colour; its source id and display key are the same
     /// constant.
     /// </summary>
-    private static Group SetDefaultGroup(this Group @group) {
+    private static Group SetDefaultGroup(this Group group) {
       group.DisplayName = Constants.AllEventsGroupDisplay;
       group.Color = ColorHelper.RgbValuesToColor(255, 255, 255);
       group.SourceId = Constants.AllEventsGroupDisplay;
@@ -116,7 +116,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
       return group;
     }
 
-    private static Group CreateGroup(this Group @group, string displayName, string color) {
+    private static Group CreateGroup(this Group group, string displayName, string color) {
       group.DisplayName = displayName;
       group.DisplayKey = group.DisplayName;
       // A calendar without a colour falls back to white.
